@@ -24,10 +24,14 @@ namespace MeldeTec
             Timeout = TimeSpan.FromMinutes(30)
         };
 
-        private const string UrlBase = "http://203.0.113.10:8080/";
-        private const string UrlJeu = "https://game.example/launcher/game/";
-        private const string UrlApiActualites = "http://203.0.113.10:8080/api/actualites/accueil";
-        private const string UrlImagesActualites = "http://203.0.113.10:8080/images/actualites/";
+        // MELDETEC_URL_BASE moves the site, its news and their images, MELDETEC_URL_JEU the update
+        // server, so that the launcher can be tried against servers on one machine.
+        private static readonly string UrlBase =
+            Environment.GetEnvironmentVariable("MELDETEC_URL_BASE") ?? "http://203.0.113.10:8080/";
+        private static readonly string UrlJeu =
+            Environment.GetEnvironmentVariable("MELDETEC_URL_JEU") ?? "https://game.example/launcher/game/";
+        private static readonly string UrlApiActualites = UrlBase + "api/actualites/accueil";
+        private static readonly string UrlImagesActualites = UrlBase + "images/actualites/";
 
         private readonly string dossierJeu = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
