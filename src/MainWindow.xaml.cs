@@ -230,7 +230,7 @@ namespace MeldeTec
                 var fichiersATelecharger = new List<FichierManifest>();
                 long tailleTotaleATelecharger = 0;
 
-                int fichierVerifie = 0;
+                int fichiersVerifies = 0;
 
                 TexteStatut.Text = "Vérification des fichiers...";
                 TexteFichier.Text = "Contrôle des empreintes SHA-256...";
@@ -272,11 +272,11 @@ namespace MeldeTec
                         tailleTotaleATelecharger += fichier.Size;
                     }
 
-                    fichierVerifie++;
+                    fichiersVerifies++;
 
-                    BarreProgression.Value = (fichierVerifie / (double)manifest.Files.Count) * 100;
+                    BarreProgression.Value = (fichiersVerifies / (double)manifest.Files.Count) * 100;
                     TextePourcentage.Text = $"{BarreProgression.Value:0}%";
-                    TexteVolume.Text = $"{fichierVerifie}/{manifest.Files.Count} fichiers vérifiés";
+                    TexteVolume.Text = $"{fichiersVerifies}/{manifest.Files.Count} fichiers vérifiés";
 
                     // Yields so the UI can repaint the progress bar between files, since hashing a
                     // run of small files could otherwise hold the dispatcher.
